@@ -80,7 +80,6 @@ namespace CosmicSaver {
             gl.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMagFilter, (int)TextureMagFilter.Linear);
             gl.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureWrapS, (int)TextureWrapMode.ClampToEdge);
             gl.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureWrapT, (int)TextureWrapMode.ClampToEdge);
-            gl.GenerateMipmap(TextureTarget.Texture2D);
             depth = gl.GenRenderbuffer();
             gl.BindRenderbuffer(RenderbufferTarget.Renderbuffer, depth);
             gl.RenderbufferStorage(RenderbufferTarget.Renderbuffer, InternalFormat.DepthComponent24, (uint)w, (uint)h);
@@ -151,7 +150,6 @@ namespace CosmicSaver {
             gl.BindTexture(TextureTarget.Texture2D, tex);
             gl.GenerateMipmap(TextureTarget.Texture2D);
             gl.BindFramebuffer(FramebufferTarget.Framebuffer, 0);
-            gl.Viewport(0, 0, (uint)w, (uint)h);
             gl.UseProgram(post);
             gl.ActiveTexture(TextureUnit.Texture0);
             gl.Uniform1(U(post, "hdr"), 0);
@@ -170,8 +168,8 @@ namespace CosmicSaver {
             float s = p.S * size;
             V3 x = Choreo.Rot(p.R, new V3(1, 0, 0)) * s, y = Choreo.Rot(p.R, new V3(0, 1, 0)) * s, z = Choreo.Rot(p.R, new V3(0, 0, 1)) * s;
             float hue = slot * 0.618034f % 1f;   // fixed per body slot
-            float[] v = { x.X, x.Y, x.Z, 0, y.X, y.Y, y.Z, 0, z.X, z.Y, z.Z, 0, p.P.X, p.P.Y, p.P.Z, 1, hue, p.Glow, p.A, p.Tint };
-            Array.Copy(v, 0, b, o, INST);
+            Span<float> v = stackalloc float[] { x.X, x.Y, x.Z, 0, y.X, y.Y, y.Z, 0, z.X, z.Y, z.Z, 0, p.P.X, p.P.Y, p.P.Z, 1, hue, p.Glow, p.A, p.Tint };
+            v.CopyTo(b.AsSpan(o, INST));
         }
     }
 }
