@@ -492,7 +492,7 @@ namespace CosmicSaver {
             // The incoming quilt's clock counts from the start of the crossfade.
             float localB = outS == 2 ? Math.Max(0f, local - (sceneLen - TRANS)) : 0f;
             int nA = Scene(scene, false, t, localA);
-            swoop = scene == 2 ? SwoopAmount(localA) * (1f - blend) : 0f;
+            swoop = scene == 2 ? SwoopAmount(localA) * (1f - blend) : outS == 2 ? SwoopAmount(localB) * blend : 0f;
             if (blend <= 0f) { Finish(nA, t); outp = posesA; return nA; }
             int nB = Scene(outS, true, t, localB);
             int n = Math.Max(nA, nB); Ensure(n);

@@ -307,7 +307,7 @@ void main(){
     // a comet now and then, streaking slowly across the upper sky
     float cp = mod(T, 23.0)/23.0;
     vec2 ch = vec2(mix(-0.9, 1.1, cp)*ar, 0.42 - 0.25*cp);
-    vec2 dir = normalize(vec2(1.0, -0.25*ar*0.5));
+    vec2 dir = normalize(vec2(1.0, -0.25/(2.0*ar)));
     vec2 rel = q - ch;
     float along = dot(rel, dir), across = dot(rel, vec2(-dir.y, dir.x));
     float tail = step(along, 0.0)*exp(along*6.0)*exp(-across*across*9000.0/(1.0 + along*along*60.0))*smoothstep(0.0, 0.1, cp)*smoothstep(1.0, 0.85, cp);

@@ -59,6 +59,10 @@ namespace CosmicSaver {
                     Assert.InRange(p[0].S, 0.34f, 0.36f);
                 }
             }
+            // the camera swoop runs on with no jump as the incoming quilt becomes current
+            c.Evaluate(59.99, out _, out float fading);
+            c.Evaluate(60.01, out _, out float current);
+            Assert.InRange(fading, current - 0.05f, current + 0.05f);
         }
 
         [Fact]
