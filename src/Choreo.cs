@@ -179,24 +179,24 @@ namespace CosmicSaver {
 
         // scene 1 — lanes: rows of bodies streaming sideways, alternating direction
         private int SceneLanes(bool toB, float t) {
-            float a = Aspect, chase = 0.26f * dens;
-            float ch = 0.33f * dens;
+            float a = Aspect, laneGap = 0.26f * dens;
+            float gap = 0.33f * dens;
             // Enough lanes to cover a 2.3-unit height, plus one spare.
-            int lanes = (int)Math.Ceiling(2.3f / chase) + 1;
+            int lanes = (int)Math.Ceiling(2.3f / laneGap) + 1;
             // Width spans the screen (2·aspect) plus margin, so wrapped bodies leave and enter off
             // screen.
             float width = 2f * a + 0.9f;
-            int per = (int)Math.Ceiling(width / ch);
+            int per = (int)Math.Ceiling(width / gap);
             int n = lanes * per; Ensure(n);
             Pose[] dst = toB ? posesB : posesA;
-            V3 shot = new V3(0.65f * a * Sin(0.08 * t + 1), 0.45f * Sin(0.11 * t), 0f);
+            V3 focus = new V3(0.65f * a * Sin(0.08 * t + 1), 0.45f * Sin(0.11 * t), 0f);
             const float sigma = 0.3926991f;// Math.PI / 8
             // Integral of a speed that swings between 1 and 2.8 with period 16 s, so lanes surge
             // and ease without jumping.
             float traveled = t + 0.9f * (t - Sin(sigma * t) / sigma);
             float grow = 0.5f - 0.5f * Cos(sigma * t);
             for (int j = 0; j < lanes; j++) {
-                float baseY = -1.15f + j * chase;
+                float baseY = -1.15f + j * laneGap;
                 float dir = (j % 2 == 0) ? 1f : -1f;
                 float speed = (0.10f + 0.05f * Hash(j, 3)) * dir;
                 float spacing = width / per;
@@ -212,10 +212,10 @@ namespace CosmicSaver {
                     // Slope of the main meander term, used below to tilt bodies along the path.
                     float tang = 0.07f * 1.8f * Cos(ph);
                     // small vertical bob
-                    float flow = Sin(t * 1.1 + i * 0.9);
-                    V3 p = new V3(x, y + 0.018f * flow, zj);
+                    float bob = Sin(t * 1.1 + i * 0.9);
+                    V3 p = new V3(x, y + 0.018f * bob, zj);
                     // beat delayed by distance from the focus point: the push travels outward
-                    float bv = Beat(t - (p - shot).Len * 0.5f);
+                    float bv = Beat(t - (p - focus).Len * 0.5f);
                     p = p + new V3(0f, 0f, 0.11f * bv + 0.03f * Sin(t * 0.4 + i) + 0.06f * grow);
                     int kind = Kind[i];
                     // Pointed bodies in leftward lanes turn 180° about y to face their travel.
