@@ -239,7 +239,7 @@ namespace CosmicSaver {
         // staggered rings that each widen over a 16 s lap, tilted and inclined, fading in and out
         private int SceneOrbits(bool toB, float t) {
             float a = Aspect;
-            V3 shot = new V3(0.16f * a * Sin(0.07 * t), 0.07f * Sin(0.11 * t + 1), 0f);
+            V3 focus = new V3(0.16f * a * Sin(0.07 * t), 0.07f * Sin(0.11 * t + 1), 0f);
 
             // rings open from rO to rF (just past the screen corner); the ball count
             // follows the circumference at a mid radius
@@ -247,28 +247,28 @@ namespace CosmicSaver {
             // Final radius reaches past the screen corner (diagonal = sqrt(a²+1)) so rings leave
             // the view before fading.
             float rF = (float)Math.Sqrt(a * a + 1f) + 0.25f * a + 0.3f;
-            float rCap = rO + 0.55f * (rF - rO);
+            float rMid = rO + 0.55f * (rF - rO);
             // Ball count from the mid-radius circumference; at least 8 per ring.
-            int rings = Math.Max(8, (int)Math.Round(2 * Math.PI * rCap * 0.82f / (0.27f * dens)));
-            // Slots 0 and 1 are the presenters; ring bodies follow at 2 + m·rings + k.
-            int n = 2 + 7 * rings; Ensure(n);
+            int perRing = Math.Max(8, (int)Math.Round(2 * Math.PI * rMid * 0.82f / (0.27f * dens)));
+            // Slots 0 and 1 are the presenters; ring bodies follow at 2 + m·perRing + k.
+            int n = 2 + 7 * perRing; Ensure(n);
             Pose[] dst = toB ? posesB : posesA;
             float beat = Beat(t);
             // the two presenters
-            dst[0].P = shot + new V3(-0.10f, -0.04f, 0.25f);
+            dst[0].P = focus + new V3(-0.10f, -0.04f, 0.25f);
             dst[0].R = Q.Axis(new V3(0, 1, 0), 0.26f * Sin(t * 0.4)) * Q.Axis(new V3(1, 0, 0), 0.05f * Sin(t * 0.3));
             dst[0].S = 0.34f * (1f + 0.03f * beat); dst[0].Glow = beat; dst[0].Calm = 1f;
-            dst[1].P = shot + new V3(0.55f, 0.30f, -0.45f);
+            dst[1].P = focus + new V3(0.55f, 0.30f, -0.45f);
             dst[1].R = Q.Axis(new V3(0, 0, 1), 0.12f * Sin(t * 0.21)) * Q.Axis(new V3(0, 1, 0), 0.35f * Sin(t * 0.15));
             dst[1].S = 0.24f * (1f + 0.04f * beat); dst[1].Glow = 0.5f + beat; dst[1].Calm = 1f;
 
             // seven rings, each on its own 16 s lap, offset evenly in time
-            const int days = 7;
+            const int ringCount = 7;
             const float cycLen = 16f;
-            for (int m = 0; m < days; m++) {
+            for (int m = 0; m < ringCount; m++) {
                 // Rings are offset by 16/7 s, so one starts roughly every 2.3 s.
-                float cyc = Mod(t + m * cycLen / days, cycLen) / cycLen;   // 0..1 per lap
-                int cycN = (int)Math.Floor((t + m * cycLen / days) / cycLen);
+                float cyc = Mod(t + m * cycLen / ringCount, cycLen) / cycLen;   // 0..1 per lap
+                int cycN = (int)Math.Floor((t + m * cycLen / ringCount) / cycLen);
                 // Ease-out: fast opening early, slowing near rF.
                 float e = 1f - (float)Math.Pow(1 - cyc, 1.6);           // eased expansion
                 float r = rO + (rF - rO) * e;
@@ -279,15 +279,15 @@ namespace CosmicSaver {
                 float incl   = 0.5f * Sin(m * 2.7 + cycN) + 0.05f * t;
                 float ct = Cos(ringTilt), stt = Sin(ringTilt), ci = Cos(incl), si = Sin(incl);
                 // angular speed scaled so the rim speed stays steady as the ring widens
-                float spin = sign * 0.05f * t * (rCap / r) + Hash(cycN * days + m, 7);
+                float spin = sign * 0.05f * t * (rMid / r) + Hash(cycN * ringCount + m, 7);
 
-                float phase = Beat(t - 0.25f * r);
+                float pulse = Beat(t - 0.25f * r);
                 // fade in at the start of the lap and out near its end
                 float fade = Smooth(cyc / 0.12f) * (1f - Smooth((cyc - 0.82f) / 0.18f));
-                for (int k = 0; k < rings; k++) {
-                    int i = 2 + m * rings + k;
-                    float th = ((float)k / rings + spin) * (float)(2 * Math.PI);
-                    float ringR = r * (1f + 0.02f * phase);
+                for (int k = 0; k < perRing; k++) {
+                    int i = 2 + m * perRing + k;
+                    float th = ((float)k / perRing + spin) * (float)(2 * Math.PI);
+                    float ringR = r * (1f + 0.02f * pulse);
                     float ox = ringR * Cos(th), oy = ringR * 0.72f * Sin(th);
                     // Derivative of the ellipse with sign applied, giving the direction of travel.
                     float ox1 = -ringR * Sin(th) * sign, oy1 = ringR * 0.72f * Cos(th) * sign;
@@ -297,7 +297,7 @@ namespace CosmicSaver {
                     pos = new V3(pos.X * ci - pos.Y * si, pos.X * si + pos.Y * ci, pos.Z);
                     vel = new V3(vel.X * ci - vel.Y * si, vel.X * si + vel.Y * ci, vel.Z);
                     float breath = Sin(t * 0.9 + k * 0.9 + m);
-                    dst[i].P = shot + pos + new V3(0f, 0.015f * breath, 0.12f * Sin(Math.PI * e) + 0.08f * phase);
+                    dst[i].P = focus + pos + new V3(0f, 0.015f * breath, 0.12f * Sin(Math.PI * e) + 0.08f * pulse);
                     int kind = Kind[i];
                     if (Pointed(kind)) {
                         // pointed bodies face along their direction of travel
@@ -305,13 +305,13 @@ namespace CosmicSaver {
                                * Q.Axis(new V3(1,0,0), 0.35f * Sin(th + t * 0.30)) * NoseX(kind);
                     } else {
                         dst[i].R = Q.Axis(new V3(0,0,1), 0.18f * sign * Sin(th + t * 0.25))
-                               * Q.Axis(new V3(1,0,0), ringTilt * 0.6f - 0.08f * phase)
+                               * Q.Axis(new V3(1,0,0), ringTilt * 0.6f - 0.08f * pulse)
                                * Q.Axis(new V3(0,1,0), sign * 0.25f + 0.20f * Sin(t * 0.45 + k * 1.3 + m));
                     }
                     // bodies grow as the ring widens
-                    dst[i].S = (0.105f / dens) * fade * (0.78f + 0.32f * e) * (1f + 0.08f * phase) * (0.92f + 0.16f * Hash(i, 9));
+                    dst[i].S = (0.105f / dens) * fade * (0.78f + 0.32f * e) * (1f + 0.08f * pulse) * (0.92f + 0.16f * Hash(i, 9));
                     // Extra glow over the first fifth of the lap marks a ring being born.
-                    dst[i].Glow = phase + 0.5f * (1f - Smooth(cyc / 0.2f));
+                    dst[i].Glow = pulse + 0.5f * (1f - Smooth(cyc / 0.2f));
                     dst[i].Calm = Pointed(kind) ? 0.7f : 0.55f;
                 }
             }
