@@ -335,8 +335,8 @@ namespace CosmicSaver {
                 0.62f * sx * (1f + 0.2f * Sin(2 * th + t * 0.6)) + 0.1f * Sin(3 * th - t * 0.8),
                 0.42f * Sin(2 * th) + 0.15f * Cos(3 * th + t * 0.5));
             // Curve parameter in [0,1) for th in [0, 2π); larger th wraps past one turn.
-            V3 lead  = rocketShape.At(th / (float)(2 * Math.PI));
-            V3 shape = new V3(lead.X, lead.Y, 0.12f * Sin(3 * th));
+            V3 outline = rocketShape.At(th / (float)(2 * Math.PI));
+            V3 shape = new V3(outline.X, outline.Y, 0.12f * Sin(3 * th));
 
             // slow tumble of the coil, a slight roll once it is a rocket
             V3 p = V3.Lerp(coil, shape, morph);
@@ -370,22 +370,22 @@ namespace CosmicSaver {
         private int SceneQuilt(bool toB, float t, float lt) {
             Pose P = default(Pose), C = default(Pose);
             float a = Aspect, inner = 1f;
-            float chase = 0.235f * dens;
-            int cols = (int)Math.Ceiling(2 * a / chase);
-            int rows = (int)Math.Ceiling(2 * inner / chase);
+            float pitch = 0.235f * dens;
+            int cols = (int)Math.Ceiling(2 * a / pitch);
+            int rows = (int)Math.Ceiling(2 * inner / pitch);
             int n = cols * rows; Ensure(n);
             Pose[] dst = toB ? posesB : posesA;
             const int grp = 3;
             // Loop positions: n/grp rounded up, so each group of three shares one point on the
             // loop.
-            int recs = (n + grp - 1) / grp;
+            int loopPoints = (n + grp - 1) / grp;
             float cyc = Mod(lt, CYC);
             float morph = Morph(cyc);
             float outerR = (float)Math.Sqrt(a * a + inner * inner);
 
             for (int i = 0; i < n; i++) {
                 int col = i % cols, row = i / cols;
-                V3 p = new V3((col - (cols - 1) * .5f) * chase, (row - (rows - 1) * .5f) * chase, 0f);
+                V3 p = new V3((col - (cols - 1) * .5f) * pitch, (row - (rows - 1) * .5f) * pitch, 0f);
                 // Normalised distance from the centre; the lift below starts later for outer
                 // cells.
                 float r = p.Len / outerR;
@@ -393,8 +393,8 @@ namespace CosmicSaver {
                 bool planet = cell != 0;
 
                 // a few background cells twinkle
-                bool planC = cell == 0 && Hash(i, 61) > 0.86f;
-                float pp = planC ? (float)Math.Pow(0.5 + 0.5 * Math.Sin(t * 1.6 + Hash(i, 12) * 40), 4) : 0f;
+                bool twinkler = cell == 0 && Hash(i, 61) > 0.86f;
+                float twinkle = twinkler ? (float)Math.Pow(0.5 + 0.5 * Math.Sin(t * 1.6 + Hash(i, 12) * 40), 4) : 0f;
                 float beat = Beat(t - p.Len * 0.6f);
                 float colv = (p.X + a) / (2f * a);
                 float breath = Sin(colv * 6 - t * 1.2 + p.Y * 1.7);
@@ -403,26 +403,26 @@ namespace CosmicSaver {
                 // the grid pose: planet cells stand forward
                 C.P = p + new V3(0, 0.02f * breath, (planet ? 0.12f : 0f) + 0.09f * breath + 0.05f * beat);
                 C.R = Q.Axis(new V3(0, 1, 0), -0.30f * sway) * Q.Axis(new V3(1, 0, 0), 0.10f * Sin(t * 0.5 + i));
-                C.S = (0.105f / dens) * (planet ? 1.06f + 0.08f * beat : 0.92f + 0.12f * pp);
-                C.Glow = planet ? 0.45f + 0.5f * beat : 0.15f + 0.9f * pp;
+                C.S = (0.105f / dens) * (planet ? 1.06f + 0.08f * beat : 0.92f + 0.12f * twinkle);
+                C.Glow = planet ? 0.45f + 0.5f * beat : 0.15f + 0.9f * twinkle;
                 C.A = 0;
                 // mark: 1 = planet body, 2 = ring, 3 = background, 4 = twinkling background
-                float mark = cell == 2 ? 2f : cell == 1 ? 1f : planC ? 4f : 3f;
+                float mark = cell == 2 ? 2f : cell == 1 ? 1f : twinkler ? 4f : 3f;
                 // Tint stores 2·mark + 0.85; TintScale keeps the mark and scales the 0.85
                 // strength.
                 C.Tint = 2f * mark + 0.85f;
 
                 // the loop pose: every third body rides the centre line, the others spiral around it
                 int slot = i % grp;
-                float th = (float)((float)(i / grp) / recs * 2 * Math.PI + t * 0.16f);
+                float th = (float)((float)(i / grp) / loopPoints * 2 * Math.PI + t * 0.16f);
                 V3 P0 = Loop(th, morph, t);
                 // Finite-difference tangent; a 0.01 rad step.
                 V3 T = Loop(th + 0.01f, morph, t) - P0;
-                V3 n2 = T.Norm;                                             // tangent
+                V3 tangent = T.Norm;
                 // The normal comes from the tangent and +z; if the tangent runs along z it has no
                 // length.
-                V3 u  = V3.Cross(n2, new V3(0, 0, 1)).Norm;                 // normal axis
-                V3 w  = V3.Cross(n2, u);
+                V3 u  = V3.Cross(tangent, new V3(0, 0, 1)).Norm;            // normal axis
+                V3 w  = V3.Cross(tangent, u);
                 if (slot < 2) {
                     float ph = th * 6f + t * 0.8f + slot * 3.14159f;
                     // Two of every three bodies spiral on opposite sides (π apart); the radius
@@ -434,9 +434,9 @@ namespace CosmicSaver {
 
                 // pointed bodies face along the loop
                 int kind = Kind[i];
-                if (Pointed(kind)) P.R = Q.Axis(new V3(0,0,1), (float)Math.Atan2(n2.Y, n2.X))
+                if (Pointed(kind)) P.R = Q.Axis(new V3(0,0,1), (float)Math.Atan2(tangent.Y, tangent.X))
                                          * Q.Axis(new V3(1,0,0), 0.4f * Sin(th * 2 + t * 0.4)) * NoseX(kind);
-                else              P.R = Q.Axis(new V3(0,0,1), -0.2f * (float)Math.Atan2(n2.Y, n2.X)*(1-morph))
+                else              P.R = Q.Axis(new V3(0,0,1), -0.2f * (float)Math.Atan2(tangent.Y, tangent.X)*(1-morph))
                                         * Q.Axis(new V3(0,1,0), 0.4f * Sin(th * 2 + t * 0.4))
                                         * Q.Axis(new V3(1,0,0), 0.15f * Sin(t * 0.5 + i));
                 P.S  = (slot < 2 ? 0.12f : 0.105f) * (1f - 0.28f * morph) / dens;
@@ -485,16 +485,16 @@ namespace CosmicSaver {
             int scene; float local, blend;
             Timeline(time, out scene, out local, out blend);
             float t = (float)time;
-            int outS = (scene + 1) % 3;
+            int next = (scene + 1) % 3;
             // The quilt clock starts at TRANS because the quilt has already run for TRANS seconds
             // while fading in.
             float localA = scene == 2 ? local + TRANS : 0f;
             // The incoming quilt's clock counts from the start of the crossfade.
-            float localB = outS == 2 ? Math.Max(0f, local - (sceneLen - TRANS)) : 0f;
+            float localB = next == 2 ? Math.Max(0f, local - (sceneLen - TRANS)) : 0f;
             int nA = Scene(scene, false, t, localA);
-            swoop = scene == 2 ? SwoopAmount(localA) * (1f - blend) : outS == 2 ? SwoopAmount(localB) * blend : 0f;
+            swoop = scene == 2 ? SwoopAmount(localA) * (1f - blend) : next == 2 ? SwoopAmount(localB) * blend : 0f;
             if (blend <= 0f) { Finish(nA, t); outp = posesA; return nA; }
-            int nB = Scene(outS, true, t, localB);
+            int nB = Scene(next, true, t, localB);
             int n = Math.Max(nA, nB); Ensure(n);
             for (int i = 0; i < n; i++) {
                 // A slot that exists in only one scene falls back to that scene's pose, and its
