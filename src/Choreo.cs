@@ -131,13 +131,12 @@ namespace CosmicSaver {
         }
 
         public void Timeline(double t, out int scene, out float local, out float blend) {
-            float len = sceneLen;
-            double s = t / len, b = Math.Floor(s);
+            double b = Math.Floor(t / sceneLen);
             // Scenes repeat 0,1,2; local is seconds into the current scene.
-            scene = (int)b % 3; local = (float)(t - b * len);
+            scene = (int)b % 3; local = (float)(t - b * sceneLen);
             // Blend is 0 for most of the scene and rises smoothly to 1 over the last TRANS
             // seconds.
-            blend = local > len - TRANS ? Smooth((local - (len - TRANS)) / TRANS) : 0f;
+            blend = local > sceneLen - TRANS ? Smooth((local - (sceneLen - TRANS)) / TRANS) : 0f;
         }
 
         // rocket outline: right side of the body, mirrored left side, then mirrored fins
@@ -190,7 +189,7 @@ namespace CosmicSaver {
             int n = lanes * per; Ensure(n);
             Pose[] dst = toB ? posesB : posesA;
             V3 focus = new V3(0.65f * a * Sin(0.08 * t + 1), 0.45f * Sin(0.11 * t), 0f);
-            const float sigma = 0.3926991f;// Math.PI / 8
+            const float sigma = (float)(Math.PI / 8);
             // Integral of a speed that swings between 1 and 2.8 with period 16 s, so lanes surge
             // and ease without jumping.
             float traveled = t + 0.9f * (t - Sin(sigma * t) / sigma);
